@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using Runtime.Modules.ExecutionEngine;
@@ -128,7 +127,7 @@ namespace Runtime.Modules.Messaging
 
             try
             {
-                var factory = new MqttFactory();
+                var factory = new MqttClientFactory();
                 _mqttClient = factory.CreateMqttClient();
 
                 // With no configured client id a fresh GUID-based one is made on each Start, so
