@@ -3,6 +3,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Runtime.Modules.ApiGateway;
 using Runtime.Modules.Messaging;
+using Runtime.Modules.MLEngine;
+using Runtime.Modules.ScanCycle;
+using Runtime.Modules.Scheduler;
 using Runtime.Modules.TagsEngine;
 using Stubs.Io;
 
@@ -22,6 +25,7 @@ public sealed class ExecutionEngine
     private static readonly Dictionary<string, string> ConfigFiles = new()
     {
         ["TagsModule"] = "tags.json",
+        ["SchedulerModule"] = "schedules.json",
         ["ApiGatewayModule"] = "communications.json",
         ["MessagingModule"] = "communications.json",
     };
@@ -43,7 +47,7 @@ public sealed class ExecutionEngine
         var messaging = new MessagingModule();
         messaging.SetTagManager(tags.TagManager);
 
-        foreach (var module in new ModuleBase[] { tags, api, messaging })
+        foreach (var module in new ModuleBase[] { tags, new SchedulerModule(), new MLEngineModule(), api, messaging, new ScanCycleCoordinator() })
             ModuleManager.RegisterModule(module);
 
         ModuleManager.InitializeAll(m => ConfigFiles.TryGetValue(m.ModuleName, out var file) ? LoadConfig(file) : null);
