@@ -491,8 +491,9 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
             string line = JsonSerializer.Serialize(sample);
             int lineBytes = Encoding.UTF8.GetByteCount(line + Environment.NewLine);
             // Writing stops at the first sample that would exceed the limit; that sample and
-            // everything still queued are discarded. stream.Length is only current up to what the
-            // writer has already flushed.
+            // everything still queued are discarded. The writer is flushed first, so stream.Length
+            // counts every line written so far.
+            writer.Flush();
             if (stream.Length + lineBytes > maxBytes)
             {
                 break;
@@ -673,14 +674,9 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
 
             if (!TryExportBatch(batch))
             {
-                // Counted as failed even though TryExportBatch has already written the batch to
-                // the dead-letter file; the batch is also queued again, so the same samples can be
-                // written to the file more than once.
+                // TryExportBatch has already written the batch to the dead-letter file, so it is
+                // counted as failed and not queued again.
                 Interlocked.Add(ref _exportFailed, batch.Count);
-                foreach (HistorianSampleDto sample in batch)
-                {
-                    _exportQueue.Enqueue(sample);
-                }
 
                 Thread.Sleep(ComputeRetryDelay(1, _runtimeConfig.Export.Retry));
             }

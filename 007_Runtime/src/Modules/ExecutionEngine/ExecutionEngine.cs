@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Runtime.Modules.ApiGateway;
+using Runtime.Modules.HistorianClient;
 using Runtime.Modules.Messaging;
 using Runtime.Modules.MLEngine;
 using Runtime.Modules.ScanCycle;
@@ -28,6 +29,7 @@ public sealed class ExecutionEngine
         ["SchedulerModule"] = "schedules.json",
         ["ApiGatewayModule"] = "communications.json",
         ["MessagingModule"] = "communications.json",
+        ["HistorianClientModule"] = "historian.json",
     };
 
     /// <summary>
@@ -46,8 +48,10 @@ public sealed class ExecutionEngine
         api.SetTagManager(tags.TagManager);
         var messaging = new MessagingModule();
         messaging.SetTagManager(tags.TagManager);
+        var historian = new HistorianClientModule();
+        Services.Register<IHistorianQuery>(historian);
 
-        foreach (var module in new ModuleBase[] { tags, new SchedulerModule(), new MLEngineModule(), api, messaging, new ScanCycleCoordinator() })
+        foreach (var module in new ModuleBase[] { tags, new SchedulerModule(), new MLEngineModule(), api, messaging, historian, new ScanCycleCoordinator() })
             ModuleManager.RegisterModule(module);
 
         ModuleManager.InitializeAll(m => ConfigFiles.TryGetValue(m.ModuleName, out var file) ? LoadConfig(file) : null);
