@@ -16,9 +16,16 @@ public abstract class ModuleBase
     public bool IsRunning { get; private set; }
 
     public abstract bool Initialize(JsonObject? config = null);
-    public abstract bool Start();
-    public abstract void Stop();
-    public abstract void Shutdown();
+
+    public virtual bool Start()
+    {
+        SetRunning(true);
+        return true;
+    }
+
+    public virtual void Stop() => SetRunning(false);
+
+    public virtual void Shutdown() => Stop();
 
     protected void SetStatus(string status)
     {

@@ -71,12 +71,6 @@ public sealed class MLEngineModule : ModuleBase
         return true;
     }
 
-    public override bool Start()
-    {
-        SetRunning(true);
-        return true;
-    }
-
     public override void Stop()
     {
         _cts.Cancel();

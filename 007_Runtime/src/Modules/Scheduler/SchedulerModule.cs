@@ -30,14 +30,4 @@ public sealed class SchedulerModule : ModuleBase
         RaiseInitialized();
         return true;
     }
-
-    public override bool Start()
-    {
-        SetRunning(true);
-        return true;
-    }
-
-    public override void Stop() => SetRunning(false);
-
-    public override void Shutdown() => Stop();
 }

@@ -39,14 +39,4 @@ public sealed class TagsModule : ModuleBase
         RaiseInitialized();
         return true;
     }
-
-    public override bool Start()
-    {
-        SetRunning(true);
-        return true;
-    }
-
-    public override void Stop() => SetRunning(false);
-
-    public override void Shutdown() => Stop();
 }
