@@ -16,7 +16,7 @@ public sealed class TagManager
     private readonly List<string> _changedInTick = new();
     private long? _tickId;
 
-    public static Type ParseDataType(string? dataType) => dataType?.ToLowerInvariant() switch
+    private static Type ParseDataType(string? dataType) => dataType?.ToLowerInvariant() switch
     {
         "int" => typeof(int),
         "bool" => typeof(bool),
