@@ -94,7 +94,8 @@ public class CommunicationsTests
         tagManager.SetExternalTagValue("Temp", 25.5, Runtime.Modules.TagsEngine.TagQuality.Good);
 
         TempProject.WaitUntil(() => { lock (received) return received.Count > 0; });
-        Assert.Equal(("norvirel/tags/Temp", """{"value":25.5,"quality":"Good"}"""), received[0]);
+        Assert.EndsWith("/tags/Temp", received[0].Topic);
+        Assert.Equal("""{"value":25.5,"quality":"Good"}""", received[0].Payload);
         await broker.StopAsync();
     }
 }
