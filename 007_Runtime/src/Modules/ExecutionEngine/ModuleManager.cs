@@ -61,13 +61,13 @@ public sealed class ModuleManager
         }
     }
 
+    /// <summary>
+    /// Shuts every module down in reverse order; each module's Shutdown stops it first.
+    /// </summary>
     public void StopAll()
     {
         foreach (var module in GetModulesInDependencyOrder().Reverse())
-        {
-            module.Stop();
             module.Shutdown();
-        }
     }
 
     public void Clear() => _modules.Clear();
