@@ -5,12 +5,15 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Runtime.Modules.ExecutionEngine;
+using Runtime.Modules.TagsEngine;
 using Runtime.Views.Controls;
 
 [assembly: AvaloniaTestApplication(typeof(Runtime.Tests.ScreenTests))]
 
 namespace Runtime.Tests;
 
+[Collection("Engine")]
 public class ScreenTests
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -29,6 +32,30 @@ public class ScreenTests
     {
         foreach (var key in new[] { "RtBrushBgPrimary", "RtBrushSurface", "RtBrushTextPrimary", "RtBrushAccent" })
             Assert.True(Application.Current!.TryGetResource(key, null, out _), key);
+    }
+
+    [AvaloniaFact]
+    public void TappingATagWritesTheKeypadNumberOnly()
+    {
+        using var project = new TempProject().Write("tags.json", """{"tags":[{"name":"Setpoint","initialValue":22}]}""").Start();
+        var tags = ((TagsModule)ExecutionEngine.Instance.ModuleManager.GetModule("TagsModule")!).TagManager;
+        var window = new MainWindow();
+        window.Show();
+        var row = ((StackPanel)((ScrollViewer)window.Content!).Content!).Children.OfType<Button>().Single();
+
+        void Edit(params string[] labels)
+        {
+            row.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Press(window.OwnedWindows.Single(), labels);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Edit("Clear", "7", ".", "5", "OK");
+        Assert.Equal(7.5, tags.GetTag("Setpoint")!.GetValue());
+        Edit("Clear", "OK");
+        Assert.Equal(7.5, tags.GetTag("Setpoint")!.GetValue());
+        window.Close();
     }
 
     [AvaloniaFact]
