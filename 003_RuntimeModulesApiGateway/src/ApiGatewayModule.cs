@@ -399,7 +399,7 @@ public sealed class ApiGatewayModule : ModuleBase
         return el.ValueKind switch
         {
             JsonValueKind.String => el.GetString(),
-            JsonValueKind.Number => el.TryGetInt64(out var l) ? l : el.GetDouble(),
+            JsonValueKind.Number => el.TryGetInt64(out var l) ? (object)l : el.GetDouble(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null => null,

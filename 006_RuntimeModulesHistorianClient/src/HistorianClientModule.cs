@@ -31,7 +31,7 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
     private readonly ConcurrentQueue<HistorianSampleDto> _remoteQueue = new ConcurrentQueue<HistorianSampleDto>();
     private readonly ConcurrentQueue<HistorianSampleDto> _exportQueue = new ConcurrentQueue<HistorianSampleDto>();
     private readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-    private readonly Random _random = new Random();
+    private readonly Random _random = Random.Shared;
     private HistorianRuntimeConfig _runtimeConfig = new HistorianRuntimeConfig();
     private TagManager? _tagManager;
     private HttpClient? _httpClient;

@@ -10,7 +10,7 @@ namespace Runtime.Tests;
 [Collection("Engine")]
 public class CommunicationsTests
 {
-    private const string Tags = """{"tags":[{"name":"Temp","initialValue":20.5},{"name":"Count","dataType":"int","initialValue":3}]}""";
+    private const string Tags = """{"tags":[{"name":"Temp","initialValue":20.5},{"name":"Count","dataType":"int","initialValue":3},{"name":"Note","dataType":"string"}]}""";
 
     private static TempProject StartRest(int port, string apiKey = "") => new TempProject()
         .Write("tags.json", Tags)
@@ -36,6 +36,9 @@ public class CommunicationsTests
         var tag = await http.GetFromJsonAsync<JsonObject>("api/v1/tags/Temp");
         Assert.Equal(42.5, tag!["value"]!.GetValue<double>());
         Assert.Equal("Good", tag["quality"]!.ToString());
+
+        Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(Put("api/v1/tags/Note", """{"value": 1234567890123456789}"""))).StatusCode);
+        Assert.Equal("1234567890123456789", (await http.GetFromJsonAsync<JsonObject>("api/v1/tags/Note"))!["value"]!.ToString());
     }
 
     [Fact]

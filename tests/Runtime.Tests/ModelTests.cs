@@ -70,12 +70,13 @@ public class ModelTests
     }
 
     [Fact]
-    public void AdapterGivesEmptyResultWhenModelThrows()
+    public void AdapterReportsTheModelsError()
     {
-        var model = new RecordingModel { Predict = _ => throw new InvalidOperationException() };
+        var model = new RecordingModel { Predict = _ => throw new FormatException("bad weights") };
         var adapter = new SdkModelRunnerAdapter("m", model, new[] { In("a", "TagA") }, new[] { Out("y", "Y") });
 
-        Assert.Empty(adapter.PredictMany(new[] { 1f }));
+        var error = Assert.Throws<InvalidOperationException>(() => adapter.Predict(new[] { 1f }));
+        Assert.IsType<FormatException>(error.InnerException);
     }
 
     [Fact]

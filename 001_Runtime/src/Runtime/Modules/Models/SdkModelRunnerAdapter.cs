@@ -83,7 +83,7 @@ public sealed class SdkModelRunnerAdapter : IMLModelRunner, IDisposable
             return primary;
         }
         // With no primary tag or no match, returns the first value, or 0 when the dictionary is
-        // empty (for example after a failed prediction).
+        // empty (for example when no output tag is mapped).
         return outputs.Values.FirstOrDefault();
     }
 
@@ -114,13 +114,13 @@ public sealed class SdkModelRunnerAdapter : IMLModelRunner, IDisposable
         object? result;
         try
         {
-            // Blocks on the async prediction; any exception from the model becomes an empty result
-            // rather than propagating.
+            // Blocks on the async prediction; any exception from the model propagates, wrapped
+            // with the model's id.
             result = _model.PredictAsync(modelInputValues, _savedModelPath).GetAwaiter().GetResult();
         }
-        catch
+        catch (Exception ex)
         {
-            return new Dictionary<string, float>();
+            throw new InvalidOperationException($"Model '{ModelId}' failed to predict: {ex.Message}", ex);
         }
 
         // With zero or one distinct output tag, the whole result is converted as one scalar under
