@@ -88,12 +88,12 @@ public sealed class ScanCycleCoordinator : ModuleBase
             tagManager?.BeginScanTick(tickId);
             try
             {
-            tagsModule?.TagIOHandler.ReadAllTags();
-            var schedulerModule = executionEngine.ModuleManager.GetModule("SchedulerModule") as SchedulerModule;
-            schedulerModule?.ScheduleManager.CheckSchedulesOnce(localTimeWhenTickStarted);
+                tagsModule?.TagIOHandler.ReadAllTags();
+                var schedulerModule = executionEngine.ModuleManager.GetModule("SchedulerModule") as SchedulerModule;
+                schedulerModule?.ScheduleManager.CheckSchedulesOnce(localTimeWhenTickStarted);
 
-            var mlModule = executionEngine.ModuleManager.GetModule("MLEngine") as MLEngineModule;
-            mlModule?.RunTimeSeriesModelsIfDue(utcTimeWhenTickStarted);
+                var mlModule = executionEngine.ModuleManager.GetModule("MLEngine") as MLEngineModule;
+                mlModule?.RunTimeSeriesModelsIfDue(utcTimeWhenTickStarted);
             }
             finally
             {
