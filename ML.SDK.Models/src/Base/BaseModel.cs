@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ML.SDK.Models;
-using IModel = ML.SDK.Models.IModel;
 
 namespace ML.Models.Base;
 /// <summary>

@@ -57,7 +57,7 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
 
     public bool IsLocalMode => string.Equals(_runtimeConfig.Mode, "local", StringComparison.OrdinalIgnoreCase);
 
-    public override bool Initialize(System.Text.Json.Nodes.JsonObject? config = null)
+    public override bool Initialize(JsonObject? config = null)
     {
         // Must run first: the mode parsed here decides every branch below, and any mode other than
         // "remote" becomes "local".
@@ -245,7 +245,7 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
         }
     }
 
-    private void SubscribeTags(System.Text.Json.Nodes.JsonObject? config)
+    private void SubscribeTags(JsonObject? config)
     {
         if (_tagManager == null)
         {
@@ -275,7 +275,7 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
         }
     }
 
-    private static HashSet<string> GetEnabledTags(System.Text.Json.Nodes.JsonObject? config)
+    private static HashSet<string> GetEnabledTags(JsonObject? config)
     {
         HashSet<string> enabled = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (config?["tags"] is not JsonArray rows)
@@ -302,7 +302,7 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
         return enabled;
     }
 
-    private HistorianRuntimeConfig ParseRuntimeConfig(System.Text.Json.Nodes.JsonObject? config)
+    private HistorianRuntimeConfig ParseRuntimeConfig(JsonObject? config)
     {
         HistorianRuntimeConfig runtime = new HistorianRuntimeConfig();
         if (config == null)
@@ -375,7 +375,7 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
         return runtime;
     }
 
-    private void PrepareLocalSqlitePath(System.Text.Json.Nodes.JsonObject config)
+    private void PrepareLocalSqlitePath(JsonObject config)
     {
         string? projectPath = null;
         try
@@ -429,10 +429,9 @@ public sealed class HistorianClientModule : ModuleBase, IHistorianQuery
         }
         else
         {
-            string baseDir = AppContext.BaseDirectory;
             // Relative paths resolve against the application folder; forward slashes are converted
             // so a config written on one OS works on another.
-            _offlinePath = Path.Combine(baseDir, configured.Replace('/', Path.DirectorySeparatorChar));
+            _offlinePath = Path.Combine(AppContext.BaseDirectory, configured.Replace('/', Path.DirectorySeparatorChar));
         }
 
         string? folder = Path.GetDirectoryName(_offlinePath);

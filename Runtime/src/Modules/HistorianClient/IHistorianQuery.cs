@@ -10,7 +10,7 @@ public interface IHistorianQuery
     /// <summary>
     /// Times are Unix milliseconds; maxRows 0 is passed through without changes.
     /// </summary>
-    IReadOnlyList<(System.DateTime TimestampUtc, object? Value, int Quality)> QueryTagValues(
+    IReadOnlyList<(DateTime TimestampUtc, object? Value, int Quality)> QueryTagValues(
         string tagName,
         long startTimeMs,
         long endTimeMs,

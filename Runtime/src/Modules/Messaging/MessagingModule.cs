@@ -16,7 +16,7 @@ namespace Runtime.Modules.Messaging
 {
     /// <summary>
     /// MQTT messaging from <c>communications</c> → <c>messaging_manager</c>: subscribes to <see cref="TagManager"/> changes
-    /// and publishes JSON to <c>norvirel/tags/{InstanceName with characters other than letters, digits, '-' and '_' replaced by '_'}</c> on each update (QoS 1).
+    /// and publishes JSON to <c>norvirel/tags/{tag name with characters other than letters, digits, '-' and '_' replaced by '_'}</c> on each update (QoS 1).
     /// </summary>
     public sealed class MessagingModule : ModuleBase
     {
@@ -38,10 +38,6 @@ namespace Runtime.Modules.Messaging
         private string _password = string.Empty;
         private string _clientId = string.Empty;
         private bool _sparkplugEnabled;
-
-        public MessagingModule()
-        {
-        }
 
         public void SetTagManager(TagManager tagManager) => _tagManager = tagManager;
 
@@ -251,11 +247,8 @@ namespace Runtime.Modules.Messaging
             {
                 foreach (string name in mgr.GetTagNames())
                 {
-                    // Copied into a local per iteration so each callback keeps its own tag name
-                    // for the topic.
-                    string instanceName = name;
-                    TagSubscription sub = mgr.Subscribe(instanceName,
-                        (_, value, quality) => OnTagValueForMqtt(instanceName, value, quality));
+                    TagSubscription sub = mgr.Subscribe(name,
+                        (_, value, quality) => OnTagValueForMqtt(name, value, quality));
                     _tagSubscriptions.Add(sub);
                 }
             }

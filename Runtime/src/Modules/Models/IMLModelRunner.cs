@@ -18,7 +18,6 @@ public interface IMLModelRunner
 
     IReadOnlyList<string> InputTagNames { get; }
 
-    float Predict(System.Collections.Generic.IReadOnlyList<float> inputValues);
-     System.Collections.Generic.IReadOnlyDictionary<string, float> PredictMany(
-     System.Collections.Generic.IReadOnlyList<float> inputValues);
+    float Predict(IReadOnlyList<float> inputValues);
+    IReadOnlyDictionary<string, float> PredictMany(IReadOnlyList<float> inputValues);
 }

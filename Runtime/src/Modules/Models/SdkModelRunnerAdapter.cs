@@ -75,7 +75,7 @@ public sealed class SdkModelRunnerAdapter : IMLModelRunner, IDisposable
             ?? string.Empty;
     }
 
-    public float Predict(System.Collections.Generic.IReadOnlyList<float> inputValues)
+    public float Predict(IReadOnlyList<float> inputValues)
     {
         var outputs = PredictMany(inputValues);
         if (_primaryOutputTagName.Length > 0 && outputs.TryGetValue(_primaryOutputTagName, out float primary))
@@ -92,7 +92,7 @@ public sealed class SdkModelRunnerAdapter : IMLModelRunner, IDisposable
     /// missing trailing inputs are simply not sent, e.g. 3 values for 5 tags fills only the first 3
     /// model inputs.
     /// </summary>
-    public IReadOnlyDictionary<string, float> PredictMany(System.Collections.Generic.IReadOnlyList<float> inputValues)
+    public IReadOnlyDictionary<string, float> PredictMany(IReadOnlyList<float> inputValues)
     {
         if (inputValues == null)
         {
@@ -213,8 +213,7 @@ public sealed class SdkModelRunnerAdapter : IMLModelRunner, IDisposable
         var prop = result.GetType().GetProperty(outputName);
         if (prop != null)
         {
-            var propValue = prop.GetValue(result);
-            return ConvertResultToFloat(propValue);
+            return ConvertResultToFloat(prop.GetValue(result));
         }
 
         // 3) Single scalar result fallback.
